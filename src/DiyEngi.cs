@@ -483,6 +483,27 @@ namespace DiyEngi
 
 
             HurtBox targetHurtbox = null;
+            if (fireOnMasterConfig.Value)
+            {
+                // Picks the nearest body that is neither neutral nor on the player
+                // team, in any direction (180°) up to 2000 units, with line of sight
+                // ignored. Both the harpoon and the mine branches below use it.
+                var search = new BullseyeSearch();
+                search.teamMaskFilter = TeamMask.allButNeutral;
+                search.teamMaskFilter.RemoveTeam(TeamIndex.Player);
+                search.filterByLoS = false;
+                search.viewer = null;
+                search.searchOrigin = self.inputBank.aimOrigin;
+                search.searchDirection = self.inputBank.aimDirection;
+                search.minDistanceFilter = 0f;
+                search.maxDistanceFilter = 2000;
+                search.sortMode = BullseyeSearch.SortMode.Distance;
+                search.minAngleFilter = 0f;
+                search.maxAngleFilter = 180f;
+                search.RefreshCandidates();
+                search.FilterOutGameObject(base.gameObject);
+                targetHurtbox = search.GetResults().FirstOrDefault();
+            }
             // Harpoons are the only utility skill fired automatically here.
             if (null != skillDef && "EngiHarpoons".Equals(skillDef.skillName))
             {
@@ -490,29 +511,6 @@ namespace DiyEngi
                 {
                     if (self.isAuthority)
                     {
-                        if (fireOnMasterConfig.Value)
-                        {
-                            // Picks the nearest body that is neither neutral nor on the player
-                            // team, in any direction (180°) up to 2000 units, with line of sight
-                            // ignored.
-                            var search = new BullseyeSearch();
-                            search.teamMaskFilter = TeamMask.allButNeutral;
-                            search.teamMaskFilter.RemoveTeam(TeamIndex.Player);
-                            search.filterByLoS = false;
-                            search.viewer = null;
-                            search.searchOrigin = self.inputBank.aimOrigin;
-                            search.searchDirection = self.inputBank.aimDirection;
-                            search.minDistanceFilter = 0f;
-                            search.maxDistanceFilter = 2000;
-                            search.sortMode = BullseyeSearch.SortMode.Distance;
-                            search.minAngleFilter = 0f;
-                            search.maxAngleFilter = 180f;
-                            search.RefreshCandidates();
-                            search.FilterOutGameObject(base.gameObject);
-                            targetHurtbox = search.GetResults().FirstOrDefault();
-                        }
-
-
                         // With fireOnMaster on, firing needs a living target; with it off, it
                         // fires without one.
                         if (autoFireEngiMissileConfig.Value && (!fireOnMasterConfig.Value ||
@@ -563,9 +561,8 @@ namespace DiyEngi
                 {
                     if (self.isAuthority && autoFireEngiMinesConfig.Value)
                     {
-                        // targetHurtbox is only searched in the harpoon branch. With fireOnMaster
-                        // on, mines therefore fire only while the utility is EngiHarpoons and an
-                        // enemy was found.
+                        // With fireOnMaster on, mines fire only while the search above found an
+                        // enemy.
                         if (!fireOnMasterConfig.Value || null != targetHurtbox)
                         {
                             try
