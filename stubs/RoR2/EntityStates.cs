@@ -1,6 +1,5 @@
 // Stand-in for the game's entity states: the state machine, the base state, and the Engineer's
 // states that DiyEngi hooks, each plain game logic.
-using System;
 using System.Collections.Generic;
 using RoR2;
 using UnityEngine;

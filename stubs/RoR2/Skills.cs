@@ -82,8 +82,7 @@ namespace RoR2
         public enum SkillOverridePriority
         {
             Default,
-            Upgrade,
-            Replacement
+            Upgrade
         }
 
         public readonly SkillFamily skillFamily;
