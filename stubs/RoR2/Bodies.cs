@@ -116,9 +116,9 @@ namespace RoR2
         /// </summary>
         public void RefreshCandidates()
         {
-            float Distance(HurtBox hurtBox) => (hurtBox.healthComponent.body.inputBank.aimOrigin - searchOrigin).magnitude;
-            float Angle(HurtBox hurtBox) =>
-                Vector3.Angle(searchDirection, hurtBox.healthComponent.body.inputBank.aimOrigin - searchOrigin);
+            Vector3 Offset(HurtBox hurtBox) => hurtBox.healthComponent.body.inputBank.aimOrigin - searchOrigin;
+            float Distance(HurtBox hurtBox) => Offset(hurtBox).magnitude;
+            float Angle(HurtBox hurtBox) => Vector3.Angle(searchDirection, Offset(hurtBox));
             candidates = CharacterBody.instancesList.Where(body => teamMaskFilter.HasTeam(body.teamComponent.teamIndex))
                 .Select(body => body.GetComponent<HurtBox>())
                 .Where(hurtBox => Distance(hurtBox) >= minDistanceFilter && Distance(hurtBox) <= maxDistanceFilter &&
