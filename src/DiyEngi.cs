@@ -287,34 +287,34 @@ namespace DiyEngi
                 }
 
                 Logger.LogDebug(result);
-                // Each slider holds a skill index from 0 to the catalog length in steps of 1.
+                // Each slider holds a skill index from 0 to the last one in the catalog in steps of 1.
                 // AutoFireEngiMissile converts it to int on every pass.
                 primarySkillSetting = new StepSliderOption(Config.Bind("setting", "primary", 54f, result),
                     new StepSliderConfig
                     {
                         min = 0,
-                        max = SkillCatalog._allSkillDefs.Length,
+                        max = SkillCatalog._allSkillDefs.Length - 1,
                         increment = 1f
                     });
                 secondarySkillSetting = new StepSliderOption(Config.Bind("setting", "secondary", 57f, result),
                     new StepSliderConfig
                     {
                         min = 0,
-                        max = SkillCatalog._allSkillDefs.Length,
+                        max = SkillCatalog._allSkillDefs.Length - 1,
                         increment = 1f
                     });
                 utilitySkillSetting = new StepSliderOption(Config.Bind("setting", "utility", 55f, result),
                     new StepSliderConfig
                     {
                         min = 0,
-                        max = SkillCatalog._allSkillDefs.Length,
+                        max = SkillCatalog._allSkillDefs.Length - 1,
                         increment = 1f
                     });
                 specialSkillSetting = new StepSliderOption(Config.Bind("setting", "special", 58f, result),
                     new StepSliderConfig
                     {
                         min = 0,
-                        max = SkillCatalog._allSkillDefs.Length,
+                        max = SkillCatalog._allSkillDefs.Length - 1,
                         increment = 1f
                     });
                 skillOverridePrioritySetting = RoRConfig.Bind("setting", "skillOverridePriority",
@@ -438,10 +438,10 @@ namespace DiyEngi
             if (skillOverridePrioritySetting.Value != skillOverridePriority ||
                 primary.skillDef.skillIndex != Convert.ToInt32(primarySkillSetting.Value))
             {
-                skillLocator.primary.UnsetSkillOverride(self, SkillCatalog.GetSkillDef(primary.skillDef.skillIndex),
+                skillLocator.primary.UnsetSkillOverride(this, SkillCatalog.GetSkillDef(primary.skillDef.skillIndex),
                     skillOverridePriority);
 
-                skillLocator.primary.SetSkillOverride(self,
+                skillLocator.primary.SetSkillOverride(this,
                     SkillCatalog.GetSkillDef(Convert.ToInt32(primarySkillSetting.Value)),
                     skillOverridePrioritySetting.Value);
             }
@@ -449,9 +449,9 @@ namespace DiyEngi
             if (skillOverridePrioritySetting.Value != skillOverridePriority ||
                 secondary.skillDef.skillIndex != Convert.ToInt32(secondarySkillSetting.Value))
             {
-                skillLocator.secondary.UnsetSkillOverride(self, SkillCatalog.GetSkillDef(secondary.skillDef.skillIndex),
+                skillLocator.secondary.UnsetSkillOverride(this, SkillCatalog.GetSkillDef(secondary.skillDef.skillIndex),
                     skillOverridePriority);
-                skillLocator.secondary.SetSkillOverride(self,
+                skillLocator.secondary.SetSkillOverride(this,
                     SkillCatalog.GetSkillDef(Convert.ToInt32(secondarySkillSetting.Value)),
                     skillOverridePrioritySetting.Value);
             }
@@ -460,9 +460,9 @@ namespace DiyEngi
             if (skillOverridePrioritySetting.Value != skillOverridePriority ||
                 utility.skillDef.skillIndex != Convert.ToInt32(utilitySkillSetting.Value))
             {
-                skillLocator.utility.UnsetSkillOverride(self, SkillCatalog.GetSkillDef(utility.skillDef.skillIndex),
+                skillLocator.utility.UnsetSkillOverride(this, SkillCatalog.GetSkillDef(utility.skillDef.skillIndex),
                     skillOverridePriority);
-                skillLocator.utility.SetSkillOverride(self,
+                skillLocator.utility.SetSkillOverride(this,
                     SkillCatalog.GetSkillDef(Convert.ToInt32(utilitySkillSetting.Value)),
                     skillOverridePrioritySetting.Value);
             }
@@ -470,9 +470,9 @@ namespace DiyEngi
             if (skillOverridePrioritySetting.Value != skillOverridePriority ||
                 special.skillDef.skillIndex != Convert.ToInt32(specialSkillSetting.Value))
             {
-                skillLocator.special.UnsetSkillOverride(self, SkillCatalog.GetSkillDef(special.skillDef.skillIndex),
+                skillLocator.special.UnsetSkillOverride(this, SkillCatalog.GetSkillDef(special.skillDef.skillIndex),
                     skillOverridePriority);
-                skillLocator.special.SetSkillOverride(self,
+                skillLocator.special.SetSkillOverride(this,
                     SkillCatalog.GetSkillDef(Convert.ToInt32(specialSkillSetting.Value)),
                     skillOverridePrioritySetting.Value);
             }
@@ -693,13 +693,17 @@ namespace DiyEngi
             // Drops the position the method computed and uses the aim ray (local 0) instead. The
             // cast starts 5 units ahead, and the hit point is shifted along the aim direction by
             // TurretPositionFix. For example, a fix of -3 puts the turret 3 units back toward the
-            // player.
+            // player. With no hit the turret stays at the ray origin.
             ilCursor.Emit(OpCodes.Pop);
             ilCursor.Emit(OpCodes.Ldloc_0);
             ilCursor.EmitDelegate<Func<Ray, Vector3>>(aimRay =>
             {
-                Physics.Raycast(new Ray(aimRay.origin + aimRay.direction * 5, aimRay.direction), out var info);
-                return info.point + (aimRay.direction * turretPositionFix.Value);
+                if (Physics.Raycast(new Ray(aimRay.origin + aimRay.direction * 5, aimRay.direction), out var info))
+                {
+                    return info.point + (aimRay.direction * turretPositionFix.Value);
+                }
+
+                return aimRay.origin;
             });
 
             ilCursor.GotoNext(c => c.MatchLdloc(2),

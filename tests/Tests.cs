@@ -51,7 +51,7 @@ namespace DiyEngi.Tests
             foreach (var slider in new[] { plugin.primarySkillSetting, plugin.secondarySkillSetting, plugin.utilitySkillSetting, plugin.specialSkillSetting })
             {
                 Assert.Equal(string.Concat(DiyEngi.skillTextList), slider.entry.Description);
-                Assert.Equal((0f, 9f), (slider.config.min, slider.config.max));
+                Assert.Equal((0f, 8f), (slider.config.min, slider.config.max));
             }
         }
     }
@@ -82,6 +82,9 @@ namespace DiyEngi.Tests
             Game.summons.Add((null, new Vector3(0f, 2f, 9f), TeamIndex.Player));
             Host.Press(player.GetComponent<SkillLocator>().special);
             Assert.Equal("(0, 2, 9)", Game.summons[1].position.ToString());
+            player.inputBank.aimDirection = new Vector3(0f, 1f, -1f);
+            Host.Press(player.GetComponent<SkillLocator>().special);
+            Assert.Equal("(0, 2, 0)", Game.summons[2].position.ToString());
         }
     }
 
@@ -102,6 +105,12 @@ namespace DiyEngi.Tests
             Host.Pass();
             foreach (var slot in slots) slot.SetSkillOverride(this, SkillCatalog.GetSkillDef(8), SkillOverridePriority.Default);
             Assert.Equal(new[] { 7, 2, 4, 6 }, slots.Select(slot => slot.skillDef.skillIndex));
+            skills.GetComponent<EntityStateMachine>().SetNextStateToMain();
+            Game.Step(1);
+            Host.Plugin.skillOverridePrioritySetting.Value = SkillOverridePriority.Default;
+            Host.Plugin.primarySkillSetting.Value = 0f;
+            Host.Pass();
+            Assert.Equal(0, skills.primary.skillDef.skillIndex);
         }
 
         [Theory]
