@@ -91,7 +91,6 @@ namespace DiyEngi
                     max = 20f,
                     increment = 1.0f
                 });
-            autoFireEngiMissileConfig = RoRConfig.Bind("setting", "MissileSkillAutoUse", true, "是否自动使用导弹");
             autoFirEngiMissileTypeConfig = RoRConfig.Bind("setting", "MissileSkillUseType",
                 AutoFirEngiMissileTypeEnum.single_单发, "自动使用导弹发射类型");
             skill2 = new StepSliderOption(
@@ -367,7 +366,6 @@ namespace DiyEngi
                             self.search.filterByLoS = false;
                             self.search.viewer = null;
                             self.search.searchOrigin = aimRay.origin;
-                            self.search.searchDirection = aimRay.direction;
                             self.search.searchDirection = aimRay.direction;
                             self.search.minDistanceFilter = 0f;
                             self.search.maxDistanceFilter = 2000;
