@@ -725,7 +725,6 @@ namespace DiyEngi
                 // example, 工程师普通机枪塔_EngiTurretMaster gives EngiTurretMaster. A name without '_'
                 // throws and is caught below.
                 var split = turretConfig.Value.ToString().Split('_');
-                var just = split[0];
                 var turretName = split[1];
                 currentTurret = MasterCatalog.FindMasterPrefab(turretName);
                 // Only player-team placers are changed: player-controlled ones get TurretType and
@@ -739,7 +738,6 @@ namespace DiyEngi
                     else
                     {
                         var split2 = engiTurretConfig.Value.ToString().Split('_');
-                        var just2 = split2[0];
                         turretName = split2[1];
                         // EngiMonsterMaster keeps the turret the state already had.
                         if (!turretName.Equals("EngiMonsterMaster"))
