@@ -41,12 +41,12 @@ namespace DiyEngi
         public StepSliderOption utilitySkillSetting;
         public StepSliderOption specialSkillSetting;
         public ConfigEntry<SkillOverridePriority> skillOverridePrioritySetting;
-        public StepSliderOption skill2;
-        public StepSliderOption skill3;
-        public StepSliderOption skill4;
-        public StepSliderOption skill5;
-        public StepSliderOption skill6;
-        public StepSliderOption skill7;
+        public StepSliderOption pressureMinesCooldown;
+        public StepSliderOption spiderMinesCooldown;
+        public StepSliderOption bubbleShieldCooldown;
+        public StepSliderOption thermalHarpoonsCooldown;
+        public StepSliderOption gaussTurretCooldown;
+        public StepSliderOption carbonizerTurretCooldown;
         public StepSliderOption turretPositionFix;
         public SkillOverridePriority skillOverridePriority;
         public static string[] skillTextList;
@@ -93,7 +93,7 @@ namespace DiyEngi
                 });
             autoFirEngiMissileTypeConfig = RoRConfig.Bind("setting", "MissileSkillUseType",
                 AutoFirEngiMissileTypeEnum.single_单发, "自动使用导弹发射类型");
-            skill2 = new StepSliderOption(
+            pressureMinesCooldown = new StepSliderOption(
                 Config.Bind("skillRechargeInterval", "PressureMines_压力地雷", 8f,
                     "PressureMinesCooldown_压力地雷基础冷却时间_needRestartGame需要重启游戏"),
                 new StepSliderConfig
@@ -103,7 +103,7 @@ namespace DiyEngi
                     increment = 0.1f
                 });
 
-            skill3 = new StepSliderOption(
+            spiderMinesCooldown = new StepSliderOption(
                 Config.Bind("skillRechargeInterval", "SpiderMines_蜘蛛地雷", 8f,
                     "SpiderMinesCooldown_蜘蛛地雷基础冷却时间_needRestartGame需要重启游戏"),
                 new StepSliderConfig
@@ -112,7 +112,7 @@ namespace DiyEngi
                     max = 50f,
                     increment = 0.1f
                 });
-            skill4 = new StepSliderOption(
+            bubbleShieldCooldown = new StepSliderOption(
                 Config.Bind("skillRechargeInterval", "BubbleShield_泡泡护盾", 25f,
                     "BubbleShieldCooldown_泡泡护盾基础冷却时间_needRestartGame需要重启游戏"),
                 new StepSliderConfig
@@ -121,7 +121,7 @@ namespace DiyEngi
                     max = 50f,
                     increment = 0.1f
                 });
-            skill5 = new StepSliderOption(
+            thermalHarpoonsCooldown = new StepSliderOption(
                 Config.Bind("skillRechargeInterval", "ThermalHarpoons_热力鱼叉", 2.5f,
                     "ThermalHarpoonsCooldown_热力鱼叉基础冷却时间_needRestartGame需要重启游戏"),
                 new StepSliderConfig
@@ -130,7 +130,7 @@ namespace DiyEngi
                     max = 50f,
                     increment = 0.1f
                 });
-            skill6 = new StepSliderOption(
+            gaussTurretCooldown = new StepSliderOption(
                 Config.Bind("skillRechargeInterval", "TR12GaussAutoTurret_TR12高斯自动炮塔", 30f,
                     "TR12GaussAutoTurretCooldown_TR12高斯自动炮塔基础冷却时间_needRestartGame需要重启游戏"),
                 new StepSliderConfig
@@ -139,7 +139,7 @@ namespace DiyEngi
                     max = 50f,
                     increment = 0.1f
                 });
-            skill7 = new StepSliderOption(
+            carbonizerTurretCooldown = new StepSliderOption(
                 Config.Bind("skillRechargeInterval", "TR58CarbonizerTurret_TR58碳化器炮塔", 30f,
                     "TR58CarbonizerTurretCooldown_TR58碳化器炮塔基础冷却时间_needRestartGame需要重启游戏"),
                 new StepSliderConfig
@@ -159,28 +159,28 @@ namespace DiyEngi
             ModSettingsManager.AddOption(new CheckBoxOption(autoFireEngiMinesConfig));
             ModSettingsManager.AddOption(new CheckBoxOption(fireOnMasterConfig));
             ModSettingsManager.AddOption(turretPositionFix);
-            ModSettingsManager.AddOption(skill2);
-            ModSettingsManager.AddOption(skill3);
-            ModSettingsManager.AddOption(skill4);
-            ModSettingsManager.AddOption(skill5);
-            ModSettingsManager.AddOption(skill6);
-            ModSettingsManager.AddOption(skill7);
+            ModSettingsManager.AddOption(pressureMinesCooldown);
+            ModSettingsManager.AddOption(spiderMinesCooldown);
+            ModSettingsManager.AddOption(bubbleShieldCooldown);
+            ModSettingsManager.AddOption(thermalHarpoonsCooldown);
+            ModSettingsManager.AddOption(gaussTurretCooldown);
+            ModSettingsManager.AddOption(carbonizerTurretCooldown);
             // Cooldowns are written into the prefab's SkillDefs once at startup, so later slider
             // changes only apply after a restart. The variant indices must match the labels:
             // secondary 0/1 pressure and spider mines, utility 0/1 bubble shield and harpoons,
             // special 0/1 TR12 and TR58.
             engiBody.GetComponent<SkillLocator>().secondary.skillFamily.variants[0].skillDef.baseRechargeInterval =
-                skill2.Value;
+                pressureMinesCooldown.Value;
             engiBody.GetComponent<SkillLocator>().secondary.skillFamily.variants[1].skillDef.baseRechargeInterval =
-                skill3.Value;
+                spiderMinesCooldown.Value;
             engiBody.GetComponent<SkillLocator>().utility.skillFamily.variants[0].skillDef.baseRechargeInterval =
-                skill4.Value;
+                bubbleShieldCooldown.Value;
             engiBody.GetComponent<SkillLocator>().utility.skillFamily.variants[1].skillDef.baseRechargeInterval =
-                skill5.Value;
+                thermalHarpoonsCooldown.Value;
             engiBody.GetComponent<SkillLocator>().special.skillFamily.variants[0].skillDef.baseRechargeInterval =
-                skill6.Value;
+                gaussTurretCooldown.Value;
             engiBody.GetComponent<SkillLocator>().special.skillFamily.variants[1].skillDef.baseRechargeInterval =
-                skill7.Value;
+                carbonizerTurretCooldown.Value;
 
 
             // Skill indices exist only once the catalogs have loaded, so the slot sliders and
