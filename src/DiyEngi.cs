@@ -31,7 +31,7 @@ namespace DiyEngi
     public class DiyEngi : BaseUnityPlugin
     {
         public ConfigEntry<TurretEnum> turretConfig;
-        public ConfigEntry<TurretEnum> engiTurretConfig;
+        public ConfigEntry<TurretEnum> allyTurretConfig;
         public ConfigEntry<bool> autoFireEngiMissileConfig;
         public ConfigEntry<bool> autoFireEngiMinesConfig;
         public ConfigEntry<bool> fireOnMasterConfig;
@@ -75,7 +75,7 @@ namespace DiyEngi
             time = stopwatch.ElapsedMilliseconds;
             turretConfig = RoRConfig.Bind("setting", "TurretType", TurretEnum.工程师普通机枪塔_EngiTurretMaster,
                 "怪物名称");
-            engiTurretConfig = RoRConfig.Bind("setting", "AllyTurretType",
+            allyTurretConfig = RoRConfig.Bind("setting", "AllyTurretType",
                 TurretEnum.工程师普通机枪塔_EngiTurretMaster,
                 "友军工程师炮塔");
             autoFireEngiMissileConfig = RoRConfig.Bind("setting", "MissileSkillAutoUse", true, "是否自动使用导弹");
@@ -153,7 +153,7 @@ namespace DiyEngi
 
 
             ModSettingsManager.AddOption(new ChoiceOption(turretConfig));
-            ModSettingsManager.AddOption(new ChoiceOption(engiTurretConfig));
+            ModSettingsManager.AddOption(new ChoiceOption(allyTurretConfig));
             ModSettingsManager.AddOption(new CheckBoxOption(autoFireEngiMissileConfig));
             ModSettingsManager.AddOption(new ChoiceOption(autoFirEngiMissileTypeConfig));
             ModSettingsManager.AddOption(new CheckBoxOption(autoFireEngiMinesConfig));
@@ -737,7 +737,7 @@ namespace DiyEngi
                     }
                     else
                     {
-                        var split2 = engiTurretConfig.Value.ToString().Split('_');
+                        var split2 = allyTurretConfig.Value.ToString().Split('_');
                         turretName = split2[1];
                         // EngiMonsterMaster keeps the turret the state already had.
                         if (!turretName.Equals("EngiMonsterMaster"))

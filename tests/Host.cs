@@ -38,7 +38,7 @@ namespace DiyEngi.Tests
         public static CharacterBody Player(params int[] loadout)
         {
             Plugin.turretConfig.Value = TurretEnum.工程师普通机枪塔_EngiTurretMaster;
-            Plugin.engiTurretConfig.Value = TurretEnum.工程师普通机枪塔_EngiTurretMaster;
+            Plugin.allyTurretConfig.Value = TurretEnum.工程师普通机枪塔_EngiTurretMaster;
             Plugin.autoFireEngiMissileConfig.Value = true;
             Plugin.autoFireEngiMinesConfig.Value = true;
             Plugin.fireOnMasterConfig.Value = true;

@@ -68,7 +68,7 @@ namespace DiyEngi.Tests
         {
             var player = Host.Player(0, 0, 0, special);
             Host.Plugin.turretConfig.Value = TurretEnum.工程师移动炮塔_EngiWalkerTurretMaster;
-            Host.Plugin.engiTurretConfig.Value = allyTurret;
+            Host.Plugin.allyTurretConfig.Value = allyTurret;
             var placer = isPlayer ? player : Host.Spawn(Host.Engi, team, false, 0, 0, 0, special);
             Host.Press(placer.GetComponent<SkillLocator>().special);
             Assert.Equal(master, Assert.Single(Game.summons).master.name);
