@@ -417,18 +417,18 @@ namespace DiyEngi
             var special = skillLocator.GetSkill(SkillSlot.Special);
             if (utility == null || secondary == null)
                 return;
-            var skillDef = utility.skillDef;
+            var utilitySkillDef = utility.skillDef;
             var mineSkillDef = secondary.skillDef;
-            if (skillDef == null || mineSkillDef == null) return;
+            if (utilitySkillDef == null || mineSkillDef == null) return;
             if (self.characterBody == null || !self.characterBody.isPlayerControlled ||
                 !self.isAuthority)
                 return;
-            var l = stopwatch.ElapsedMilliseconds;
+            var now = stopwatch.ElapsedMilliseconds;
             // time is static and shared by every entity state, so across all bodies only one
             // FixedUpdate call per 100 ms gets past here. For example, with time at 1000, a call
             // at 1050 returns and one at 1120 proceeds.
-            if ((time + 100) > l) return;
-            time = l;
+            if ((time + 100) > now) return;
+            time = now;
 
             // A slot's override is redone when its skill index differs from its slider or the
             // priority setting has changed. The old override is removed with the priority it was
@@ -503,7 +503,7 @@ namespace DiyEngi
                 targetHurtbox = search.GetResults().FirstOrDefault();
             }
             // Harpoons are the only utility skill fired automatically here.
-            if (null != skillDef && "EngiHarpoons".Equals(skillDef.skillName))
+            if (null != utilitySkillDef && "EngiHarpoons".Equals(utilitySkillDef.skillName))
             {
                 try
                 {
