@@ -65,14 +65,14 @@ namespace DiyEngi
         /// Last time, in ms on the shared stopwatch, that the auto-fire pass ran. It is shared by
         /// all states.
         /// </summary>
-        public static long time = stopwatch.ElapsedMilliseconds;
+        public static long lastAutoFireTime = stopwatch.ElapsedMilliseconds;
 
         public void Awake()
         {
             RoRConfig = Config;
             Logger = base.Logger;
 
-            time = stopwatch.ElapsedMilliseconds;
+            lastAutoFireTime = stopwatch.ElapsedMilliseconds;
             turretConfig = RoRConfig.Bind("setting", "TurretType", TurretEnum.工程师普通机枪塔_EngiTurretMaster,
                 "怪物名称");
             allyTurretConfig = RoRConfig.Bind("setting", "AllyTurretType",
@@ -424,11 +424,11 @@ namespace DiyEngi
                 !self.isAuthority)
                 return;
             var now = stopwatch.ElapsedMilliseconds;
-            // time is static and shared by every entity state, so across all bodies only one
-            // FixedUpdate call per 100 ms gets past here. For example, with time at 1000, a call
-            // at 1050 returns and one at 1120 proceeds.
-            if ((time + 100) > now) return;
-            time = now;
+            // lastAutoFireTime is static and shared by every entity state, so across all bodies only
+            // one FixedUpdate call per 100 ms gets past here. For example, with lastAutoFireTime at
+            // 1000, a call at 1050 returns and one at 1120 proceeds.
+            if ((lastAutoFireTime + 100) > now) return;
+            lastAutoFireTime = now;
 
             // A slot's override is redone when its skill index differs from its slider or the
             // priority setting has changed. The old override is removed with the priority it was

@@ -74,14 +74,14 @@ namespace DiyEngi.Tests
         /// </summary>
         public static void Pass()
         {
-            DiyEngi.time = -1000;
+            DiyEngi.lastAutoFireTime = -1000;
             Game.Step(1);
             CloseGate();
         }
 
         public static void CloseGate()
         {
-            DiyEngi.time = long.MaxValue / 2;
+            DiyEngi.lastAutoFireTime = long.MaxValue / 2;
         }
 
         /// <summary>

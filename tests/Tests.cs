@@ -163,10 +163,10 @@ namespace DiyEngi.Tests
         {
             Host.Player();
             Host.Enemy(20f);
-            DiyEngi.time = DiyEngi.stopwatch.ElapsedMilliseconds;
+            DiyEngi.lastAutoFireTime = DiyEngi.stopwatch.ElapsedMilliseconds;
             Game.Step(2);
             Assert.Empty(Game.projectiles);
-            DiyEngi.time = DiyEngi.stopwatch.ElapsedMilliseconds - 100;
+            DiyEngi.lastAutoFireTime = DiyEngi.stopwatch.ElapsedMilliseconds - 100;
             Game.Step(2);
             Assert.Single(Game.projectiles);
         }
